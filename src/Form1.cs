@@ -96,28 +96,31 @@ namespace SimpleTranFile
             this.fileName = tra.fileName;
 
             destName = destination.Text.Trim();
-            try
+            do
             {
-                tra.CreatePutPacketAndSend(serialPort1, destName, fileName, file, streamRead);
-                
-                serialPort1.Write(tra.conn, 0, tra.connLength);
-                streamRead += tra.chunkReadFile;
-                if (file.Length - streamRead > 0) transfering = true;
+                try
+                {
+                    tra.CreatePutPacketAndSend(serialPort1, destName, fileName, file, streamRead);
+                    
+                    serialPort1.Write(tra.conn, 0, tra.connLength);
+                    streamRead += tra.chunkReadFile;
+                    transfering = file.Length - streamRead > 0;
 
-            }
-            catch (Exception a)
-            {
-                System.Windows.Forms.MessageBox.Show("Error:" + a.Message.ToString());
-            }
-            LabelWrite LabelMes = new Form1.LabelWrite(this.LabelMes);
+                }
+                catch (Exception a)
+                {
+                    System.Windows.Forms.MessageBox.Show("Error:" + a.Message.ToString());
+                }
+                LabelWrite LabelMes = new Form1.LabelWrite(this.LabelMes);
 
-            object[] pobj = { @"<< put packet with destination file name:" + destName + "file length: " +
-                                    file.Length.ToString() + "stream read: " +streamRead.ToString()};
-            this.Invoke(LabelMes, pobj);
+                object[] pobj = { @"<< put packet with destination file name:" + destName + "file length: " +
+                                        file.Length.ToString() + "stream read: " +streamRead.ToString()};
+                this.Invoke(LabelMes, pobj);
 
-            object[] objectLogByte = { tra.conn, tra.connLength };
-            LabelWriteByte LogPutPacket = new Form1.LabelWriteByte(this.LogByte);
-            this.Invoke(LogPutPacket, objectLogByte);
+                object[] objectLogByte = { tra.conn, tra.connLength };
+                LabelWriteByte LogPutPacket = new Form1.LabelWriteByte(this.LogByte);
+                this.Invoke(LogPutPacket, objectLogByte);
+            } while (transfering && tra.Receive(serialPort1));
 
             if (file.Length - streamRead <= 0)
             {

@@ -159,9 +159,6 @@ namespace SimpleTranFile
                 //Length 2 bytes
                 bWrite = BitConverter.GetBytes((ushort)y);
                 stream.Write(bWrite, 0, 2);
-                //Version
-                bWrite = new byte[1] { obex_version };
-                stream.Write(bWrite, 0, 1);
                 //header tag 0x01 Name. Destination file name
                 bWrite = new byte[1] { obex_name };
                 stream.Write(bWrite, 0, 1);
