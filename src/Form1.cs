@@ -61,6 +61,8 @@ namespace SimpleTranFile
         {
             monitor.Text = "";
             progressBar1.Value = 0;
+            streamRead = 0;
+            transfering = false;
 
             lblMessage.Text = "Connecting...";
             tra = new TransferSerial();
@@ -208,6 +210,7 @@ namespace SimpleTranFile
 
         private void listBox1_SelectedIndexChanged(object sender, EventArgs e)
         {
+            if (serialPort1.IsOpen) serialPort1.Close();
             serialPort1.PortName = listBox1.SelectedItem.ToString().Trim();
 
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.IO.Ports;
+using System.Net;
 using System.Windows.Forms;
 using System.Threading;
 
@@ -31,6 +32,7 @@ namespace SimpleTranFile
         private short mPacketSize = 1024;
         private string _fileName = "";
         private string destName = "";
+        private int responseTimeout = 30000;
 
         #endregion Fields 
 
@@ -107,7 +109,7 @@ namespace SimpleTranFile
             //header 3 bytes
             bWrite = new byte[1] { obex_conn };
             stream.Write(bWrite, 0, 1);
-            bWrite = BitConverter.GetBytes((ushort)7);
+            bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)7));
             stream.Write(bWrite, 0, 2);
 
             //target device - obex interface
@@ -117,7 +119,7 @@ namespace SimpleTranFile
             stream.Write(bWrite, 0, 1);
 
             //MaxPacketLeangth 2 bytes
-            bWrite = BitConverter.GetBytes(this.mPacketSize);
+            bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(this.mPacketSize));
             stream.Write(bWrite, 0, 2);
 
 
@@ -134,13 +136,14 @@ namespace SimpleTranFile
         /// <returns></returns>
         public byte[] PutPacket(string destName, string fileName, FileStream file, int streamRead)
         {
-                int lenReadB = packetSize;
-                if (file.Length < packetSize) lenReadB = (int)file.Length;
+                Byte[] fileNameDestByte = new UnicodeEncoding(true, false).GetBytes(destName);
+                //body gets what the headers (3 + 5 + name + 5 + 3 bytes) leave of the packet size
+                int lenReadB = packetSize - (16 + fileNameDestByte.Length);
+                if (file.Length < lenReadB) lenReadB = (int)file.Length;
                 if (file.Length - streamRead < lenReadB) lenReadB = (int)file.Length - streamRead;
                 Byte[] bReadFile = new byte[lenReadB];
 
                 int nFile = file.Read(bReadFile, 0, lenReadB);
-                Byte[] fileNameDestByte = new UnicodeEncoding().GetBytes(destName);
 
                 int y = 1 + nFile + 2 + 1 + 5 + (2 + fileNameDestByte.Length + 2 + 1) + 2;
                 System.IO.MemoryStream stream = new System.IO.MemoryStream();
@@ -157,13 +160,13 @@ namespace SimpleTranFile
                 }
                  stream.Write(bWrite, 0, 1);
                 //Length 2 bytes
-                bWrite = BitConverter.GetBytes((ushort)y);
+                bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)y));
                 stream.Write(bWrite, 0, 2);
                 //header tag 0x01 Name. Destination file name
                 bWrite = new byte[1] { obex_name };
                 stream.Write(bWrite, 0, 1);
                 //length,value
-                bWrite = BitConverter.GetBytes((ushort)(fileNameDestByte.Length + 3 + 2));
+                bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(fileNameDestByte.Length + 3 + 2)));
                 stream.Write(bWrite, 0, 2);
                 //name value destination file
                 stream.Write(fileNameDestByte, 0, fileNameDestByte.Length);
@@ -174,7 +177,7 @@ namespace SimpleTranFile
                 bWrite = new byte[1] { obex_length };
                 stream.Write(bWrite, 0, 1);
                 //length,value
-                bWrite = BitConverter.GetBytes((Int64)file.Length);
+                bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)file.Length));
                 stream.Write(bWrite, 0, 4);
 
                 //headerid body contain file
@@ -188,7 +191,7 @@ namespace SimpleTranFile
                 }
 
                 stream.Write(bWrite, 0, 1);
-                bWrite = BitConverter.GetBytes((ushort)(nFile + 3));
+                bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)(nFile + 3)));
                 stream.Write(bWrite, 0, 2);
                 //value contains the file send
                 stream.Write(bReadFile, 0, nFile);
@@ -215,7 +218,7 @@ namespace SimpleTranFile
                     t4.SetValue(bufferx.GetValue(i + 1), i - 4);
                 }
 
-                p = BitConverter.ToInt16(t4, 0);
+                p = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(t4, 0));
             }
             catch (Exception ex)
             {
@@ -233,7 +236,7 @@ namespace SimpleTranFile
 
             bWrite = new byte[1] { obex_ok };
             stream.Write(bWrite, 0, 1);
-            bWrite = BitConverter.GetBytes((Int16)7);
+            bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)7));
             stream.Write(bWrite, 0, 2);
 
             bWrite = new byte[1] { obex_version };
@@ -241,7 +244,7 @@ namespace SimpleTranFile
             bWrite = new byte[1] { obex_conn_flags };
             stream.Write(bWrite, 0, 1);
 
-            bWrite = BitConverter.GetBytes(mPacketSize);
+            bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(mPacketSize));
             stream.Write(bWrite, 0, 2);
 
             stream.Position = 0;
@@ -255,7 +258,7 @@ namespace SimpleTranFile
 
             bWrite = new byte[1] { obex_disconn };
             stream.Write(bWrite, 0, 1);
-            bWrite = BitConverter.GetBytes((Int16)3);
+            bWrite = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int16)3));
             stream.Write(bWrite, 0, 2);
 
             stream.Position = 0;
@@ -374,15 +377,17 @@ namespace SimpleTranFile
         }
 
         /// <summary>
-        /// Read packet in two or more blocks of 3+4.
+        /// Read the first 7 bytes of the packet in one or two blocks.
         /// Then reads according to client requirement.
         /// </summary>
         /// <param name="serialport1"></param>
         /// <returns></returns>
         private bool ReadResponsePacket6(SerialPort serialport1)
         {
+            DateTime timeout = DateTime.Now.AddMilliseconds(responseTimeout);
             while (serialport1.BytesToRead < 3)
             {
+                if (DateTime.Now > timeout) return false;
                 Thread.Sleep(10);
             }
 
@@ -393,7 +398,7 @@ namespace SimpleTranFile
             {
                 t2.SetValue(readBuffer.GetValue(i + 1), i);
             }
-            Int16 packetLength = BitConverter.ToInt16(t2, 0);
+            Int16 packetLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(t2, 0));
             _connLength = n;
 
             if (packetLength == 3 && (readBuffer[0] == obex_ok))
@@ -403,10 +408,10 @@ namespace SimpleTranFile
 
             }
 
-            if (n < 6)
+            if (n < 7)
             {
-                n = serialport1.Read(readBuffer, 3, 4);
-                _connLength = 3 + n;
+                n += serialport1.Read(readBuffer, n, 7 - n);
+                _connLength = n;
             }
             else
             {
@@ -450,8 +455,10 @@ namespace SimpleTranFile
         public bool Receive(SerialPort serialport1)
         {
             //read up to 1024 bytes 0xA0 or 0x90
+            DateTime timeout = DateTime.Now.AddMilliseconds(responseTimeout);
             while (serialport1.BytesToRead < 3)
             {
+                if (DateTime.Now > timeout) return false;
                 Thread.Sleep(10);
             }
             Byte[] readBuffer = new Byte[packetSize];

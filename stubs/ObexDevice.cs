@@ -1,11 +1,13 @@
 // Stand-in for the device at the other end of the serial line: a phone's
 // OBEX receiver. It reads packets on stdin and answers on stdout (socat joins
-// both to the pseudo-terminal), with lengths low byte first as the program
-// writes them. On the final PUT it writes the received body to a file, named
-// by the last part of the Name header, in the folder given as its argument.
+// both to the pseudo-terminal), with lengths high byte first as OBEX has them.
+// Like a slow line, it sends the CONNECT reply in two parts. On the final PUT it
+// writes the received body to a file, named by the last part of the Name header,
+// in the folder given as its argument.
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace ObexDevice
 {
@@ -23,7 +25,7 @@ namespace ObexDevice
 
             while (ReadFully(input, head, 3))
             {
-                int length = BitConverter.ToUInt16(head, 1);
+                int length = head[1] << 8 | head[2];
                 byte[] packet = new byte[Math.Max(length, 3)];
                 Array.Copy(head, packet, 3);
                 if (!ReadFully(input, packet, packet.Length - 3, 3)) break;
@@ -33,21 +35,23 @@ namespace ObexDevice
                 {
                     case 0x80:
                         body.SetLength(0);
-                        reply = new byte[] { 0xA0, 7, 0, 0x10, 0x00, 0, 0 };
-                        BitConverter.GetBytes(maxPacketSize).CopyTo(reply, 5);
+                        output.Write(new byte[] { 0xA0, 0, 7, 0x10, 0x00 }, 0, 5);
+                        output.Flush();
+                        Thread.Sleep(100);
+                        reply = new byte[] { maxPacketSize >> 8, maxPacketSize & 0xFF };
                         break;
                     case 0x02:
                     case 0x82:
                         name = ReadHeaders(packet, body, name);
                         if (packet[0] == 0x02)
                         {
-                            reply = new byte[] { 0x90, 3, 0 };
+                            reply = new byte[] { 0x90, 0, 3 };
                             break;
                         }
                         string file = name.Substring(name.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                         File.WriteAllBytes(Path.Combine(args[0], file), body.ToArray());
                         body.SetLength(0);
-                        reply = new byte[] { 0xA0, 3, 0 };
+                        reply = new byte[] { 0xA0, 0, 3 };
                         break;
                 }
                 if (reply == null) continue;
@@ -69,8 +73,8 @@ namespace ObexDevice
                 byte id = packet[i];
                 if ((id & 0xC0) == 0xC0) { i += 5; continue; }
                 if ((id & 0xC0) == 0x80) { i += 2; continue; }
-                int length = BitConverter.ToUInt16(packet, i + 1);
-                if (id == 0x01) name = Encoding.Unicode.GetString(packet, i + 3, length - 3).TrimEnd('\0');
+                int length = packet[i + 1] << 8 | packet[i + 2];
+                if (id == 0x01) name = Encoding.BigEndianUnicode.GetString(packet, i + 3, length - 3).TrimEnd('\0');
                 if (id == 0x48 || id == 0x49) body.Write(packet, i + 3, length - 3);
                 i += length;
             }

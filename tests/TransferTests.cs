@@ -35,7 +35,7 @@ namespace SimpleTranFile.Tests
             byte[] content = TestFile(1300, out string source);
             string copy = Path.Combine(received, "several.bin");
             File.Delete(copy);
-            List<int> chunks = new List<int>();
+            List<int> packets = new List<int>();
 
             ConnectedWithinSeconds(30, (port, tra) =>
             {
@@ -48,14 +48,14 @@ namespace SimpleTranFile.Tests
                         tra.CreatePutPacketAndSend(port, @"C:\several.bin", source, file, streamRead);
                         port.Write(tra.conn, 0, tra.connLength);
                         streamRead += tra.chunkReadFile;
-                        chunks.Add(tra.chunkReadFile);
+                        packets.Add(tra.connLength);
                         transfering = file.Length - streamRead > 0;
                     } while (transfering && tra.Receive(port));
                     Assert.True(tra.ConnectResponse(port));
                 }
             });
 
-            Assert.Equal(new[] { 512, 512, 276 }, chunks);
+            Assert.Equal(new[] { 512, 512, 408 }, packets);
             Assert.Equal(content, File.ReadAllBytes(copy));
         }
 
@@ -64,7 +64,7 @@ namespace SimpleTranFile.Tests
         {
             TestFile(600, out string source);
 
-            ConnectedWithinSeconds(30, (port, tra) =>
+            ConnectedWithinSeconds(60, (port, tra) =>
             {
                 using (FileStream file = File.OpenRead(source))
                 {
@@ -77,6 +77,9 @@ namespace SimpleTranFile.Tests
                     port.Write(tra.conn, 0, tra.connLength);
                     Assert.False(tra.Receive(port));
                     Assert.Equal(0xA0, tra.conn[0]);
+
+                    // nothing was sent, so no answer comes
+                    Assert.False(tra.Receive(port));
                 }
             });
         }
@@ -90,12 +93,13 @@ namespace SimpleTranFile.Tests
             using (FileStream file = File.OpenRead(source))
             {
                 byte[] first = tra.PutPacket("a.bin", source, file, 0);
-                byte[] last = tra.PutPacket("a.bin", source, file, tra.chunkReadFile);
+                int firstBody = tra.chunkReadFile;
+                byte[] last = tra.PutPacket("a.bin", source, file, firstBody);
 
-                Assert.Equal(new byte[] { 0x02, 0x48 }, new[] { first[0], first[first.Length - 1024 - 3] });
-                Assert.Equal(new byte[] { 0x82, 0x49 }, new[] { last[0], last[last.Length - 476 - 3] });
-                Assert.Equal(first.Length, BitConverter.ToUInt16(first, 1));
-                Assert.Equal(last.Length, BitConverter.ToUInt16(last, 1));
+                Assert.Equal(new byte[] { 0x02, 0x48 }, new[] { first[0], first[first.Length - firstBody - 3] });
+                Assert.Equal(new byte[] { 0x82, 0x49 }, new[] { last[0], last[last.Length - (1500 - firstBody) - 3] });
+                Assert.Equal(first.Length, first[1] << 8 | first[2]);
+                Assert.Equal(last.Length, last[1] << 8 | last[2]);
             }
         }
 
