@@ -368,7 +368,7 @@ namespace SimpleTranFile
         /// <returns></returns>
         public bool ConnectResponse (SerialPort serialport1)
         {
-            if (!this.ReadResponsePacket6(serialport1))
+            if (!this.ReadResponsePacket(serialport1))
             {
                 MessageBox.Show("Did not received response Ok from server.");
                 return false;
@@ -382,7 +382,7 @@ namespace SimpleTranFile
         /// </summary>
         /// <param name="serialport1"></param>
         /// <returns></returns>
-        private bool ReadResponsePacket6(SerialPort serialport1)
+        private bool ReadResponsePacket(SerialPort serialport1)
         {
             DateTime timeout = DateTime.Now.AddMilliseconds(responseTimeout);
             while (serialport1.BytesToRead < 3)
