@@ -69,7 +69,7 @@ namespace SimpleTranFile
             bool ok = tra.Connect(serialPort1);
 
             if (!ok) return;
-            com.Text = serialPort1.PortName.ToString();
+            com.Text = serialPort1.PortName;
 
             //send packet 0
             serialPort1.Write(tra.conn, 0, tra.conn.Length);
@@ -111,7 +111,7 @@ namespace SimpleTranFile
                 }
                 catch (Exception a)
                 {
-                    System.Windows.Forms.MessageBox.Show("Error:" + a.Message.ToString());
+                    System.Windows.Forms.MessageBox.Show("Error:" + a.Message);
                 }
                 LabelWrite LabelMes = new Form1.LabelWrite(this.LabelMes);
 
@@ -196,7 +196,7 @@ namespace SimpleTranFile
             string[] port_names_list = System.IO.Ports.SerialPort.GetPortNames();
             foreach (string port_name in port_names_list)
             {
-                listBox1.Items.Add(port_name.ToString());
+                listBox1.Items.Add(port_name);
             }
 
             

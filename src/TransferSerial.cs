@@ -94,7 +94,7 @@ namespace SimpleTranFile
             }
             catch (Exception a)
             {
-                error = a.Message.ToString();
+                error = a.Message;
                 MessageBox.Show("Cann't open serial port." + this.ErrorMes());
                 return false;
 
@@ -222,7 +222,7 @@ namespace SimpleTranFile
             }
             catch (Exception ex)
             {
-                error =  "Error in response packet." + ex.Message.ToString();
+                error =  "Error in response packet." + ex.Message;
                 return 0;
             }
             return p;
@@ -318,7 +318,7 @@ namespace SimpleTranFile
             }
             catch (Exception e)
             {
-                MessageBox.Show("Error in put packet:"  + e.Message.ToString());
+                MessageBox.Show("Error in put packet:"  + e.Message);
             }
             _connLength = conn.Length;
 
@@ -352,7 +352,7 @@ namespace SimpleTranFile
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Can not connect to remote service. (Remote not listen?)." + ErrorMes() + ex.Message.ToString());
+                MessageBox.Show("Can not connect to remote service. (Remote not listen?)." + ErrorMes() + ex.Message);
                 return false;
             }
             return true;
