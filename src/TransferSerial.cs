@@ -411,12 +411,8 @@ namespace SimpleTranFile
             if (n < 7)
             {
                 n += serialport1.Read(readBuffer, n, 7 - n);
-                _connLength = n;
             }
-            else
-            {
-                _connLength = n ;
-            }
+            _connLength = n;
 
             if (readBuffer[0] == obex_ok)
             {
